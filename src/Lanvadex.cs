@@ -112,40 +112,40 @@ public enum LanvadexPhase
 
 public static class LanvadexClient
 {
-	static LanvadexClientImplementation zci = new LanvadexClientImplementation();
+	static LanvadexClientImplementation implementation = new LanvadexClientImplementation();
 	public delegate void callback_progress_handler(int cancellation_token, int phase, System.UInt64 bytesSoFar, System.UInt64 bytesTotal);
 	
 	public static void Sync(string fileName, string cipherKey, string serverUrl, string dbfile, string authScheme, string user, string password)
 	{
-		zci.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password);
+		implementation.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password);
 	}
 	public static void Sync(string fileName, string cipherKey, string serverUrl, string dbfile, string authScheme, string user, string password, callback_progress_handler callback)
 	{
-		zci.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password, callback);
+		implementation.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password, callback);
 	}
 	public static void Sync(string fileName, string cipherKey, string serverUrl, string dbfile, string authScheme, string user, string password, string jsOptions, out int syncId, callback_progress_handler callback)
 	{
-		zci.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password, jsOptions, out syncId, callback);
+		implementation.Sync(fileName, cipherKey, serverUrl, dbfile, authScheme, user, password, jsOptions, out syncId, callback);
 	}
 	public static bool SyncQuarantine(string fileName, string cipherKey, long qid, string serverUrl, string dbfile, string authScheme, string user, string password)
 	{
-		return zci.SyncQuarantine(fileName, cipherKey, qid, serverUrl, dbfile, authScheme, user, password);
+		return implementation.SyncQuarantine(fileName, cipherKey, qid, serverUrl, dbfile, authScheme, user, password);
 	}
 	public static bool SyncQuarantine(string fileName, string cipherKey, long qid, string serverUrl, string dbfile, string authScheme, string user, string password, string jsOptions, out int syncId, callback_progress_handler callback)
 	{
-		return zci.SyncQuarantine(fileName, cipherKey, qid, serverUrl, dbfile, authScheme, user, password, jsOptions, out syncId, callback);
+		return implementation.SyncQuarantine(fileName, cipherKey, qid, serverUrl, dbfile, authScheme, user, password, jsOptions, out syncId, callback);
 	}
 	public static long QuarantineSinceLastSync(string fileName, string cipherKey, string jsOptions = null)
 	{
-		return zci.QuarantineSinceLastSync(fileName, cipherKey, jsOptions);
+		return implementation.QuarantineSinceLastSync(fileName, cipherKey, jsOptions);
 	}
 	public static void DeleteQuarantine(string fileName, string cipherKey, long qid, string jsOptions = null)
 	{
-		zci.DeleteQuarantine(fileName, cipherKey, qid, jsOptions);
+		implementation.DeleteQuarantine(fileName, cipherKey, qid, jsOptions);
 	}
 	public static void Cancel(int cancellationToken)
 	{
-		zci.Cancel(cancellationToken);
+		implementation.Cancel(cancellationToken);
 	}
 }
 }
