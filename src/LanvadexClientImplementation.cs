@@ -486,7 +486,7 @@ namespace Lanvadex
 
 			int rc = 0;
 
-			var qid = (Int64)0;
+			Int64 qid = 0;
 
 			rc = lanvadex_quarantine_since_last_sync3(utils.to_utf8(enc, fileName),
 				utils.to_utf8(enc, cipherKey),
@@ -510,7 +510,7 @@ namespace Lanvadex
 				throw new LanvadexExceptionInstance(rc, strError, errdetails);
 			}
 
-			return (long)qid;
+			return qid;
 		}
 
 		public long QuarantineSinceLastSync(string fileName, string cipherKey)
