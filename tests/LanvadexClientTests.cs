@@ -102,7 +102,7 @@ public class LanvadexClientTests : IDisposable
 		Assert.Equal((int)LanvadexResult.InvalidDbfileName, ex.ErrorCode);
 		Assert.NotEmpty(ex.ErrorString);
 		Assert.NotEmpty(ex.ErrorDetails);
-		Assert.Equal("13000: " + ex.ErrorString, ex.Message);
+		Assert.Equal((int)LanvadexResult.InvalidDbfileName + ": " + ex.ErrorString, ex.Message);
 		ex = Assert.ThrowsAny<LanvadexException>(() => LanvadexClient.Sync(a, null, server, "other", null, null, null));
 		Assert.Equal((int)LanvadexResult.DbfileNotFound, ex.ErrorCode);
 		ex = Assert.ThrowsAny<LanvadexException>(() => LanvadexClient.SyncQuarantine(a, null, 9, server, "main", null, null, null));
